@@ -11,10 +11,10 @@ using UnityEngine.UI;
 namespace WELVOTO.TruckBodyCam
 {
     [BepInPlugin(PluginGuid, PluginName, PluginVersion)]
-    public class Plugin : BaseUnityPlugin
+    public partial class Plugin : BaseUnityPlugin
     {
         /// <summary>
-        /// This GUID is also the Harmony id that UnpatchSelf uses and the name BepInEx gives the
+        /// This GUID is also the Harmony id that UnpatchAll uses and the name BepInEx gives the
         /// config file, so changing it drops saved settings.
         /// </summary>
         public const string PluginGuid = "welvoto.truckmonitor";
@@ -56,7 +56,7 @@ namespace WELVOTO.TruckBodyCam
             IncludeLocalPlayer = Config.Bind("Camera", "IncludeLocalPlayer", true, "是否把本地玩家自己也加入切换列表");
 
             harmony = new Harmony(PluginGuid);
-            harmony.PatchAll(typeof(TruckScreenPatches));
+            harmony.CreateClassProcessor(typeof(TruckScreenPatches)).Patch();
 
             Log.LogInfo($"{PluginName} v{PluginVersion} loaded.");
         }
@@ -106,7 +106,7 @@ namespace WELVOTO.TruckBodyCam
 
         private void OnDestroy()
         {
-            harmony?.UnpatchSelf();
+            harmony?.UnpatchAll(PluginGuid);
             if (buttonBundle != null)
             {
                 // Passing false unloads the bundle but leaves assets already loaded from it, such
