@@ -32,14 +32,14 @@ public abstract class PluginTest : IDisposable
     protected static string ConfigPath => Path.Combine("BepInEx", "config", "welvoto.truckmonitor.cfg");
 
     /// <summary>Starts the scene with the given settings file, if any, and lets the truck screen start.</summary>
-    protected static GameScene Start(string settings = null, string plugins = null)
+    protected static GameScene Start(string settings = null)
     {
         if (settings != null)
         {
             Directory.CreateDirectory(Path.GetDirectoryName(ConfigPath));
             File.WriteAllText(ConfigPath, settings);
         }
-        var scene = new GameScene(plugins ?? Plugins);
+        var scene = new GameScene(Plugins);
         scene.Frames(2);
         return scene;
     }

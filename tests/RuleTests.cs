@@ -120,18 +120,26 @@ public sealed class RuleTests : PluginTest
     [Fact]
     public void ButtonsComeFromALoadedBundleElseTheFileBesideTheDll()
     {
-        string bare = Directory.CreateDirectory("bare").FullName;
-        File.Copy(Path.Combine(Plugins, "WELVOTO.TruckBodyCam.dll"), Path.Combine(bare, "WELVOTO.TruckBodyCam.dll"));
-        GameScene scene = Start(plugins: bare);
-        Assert.Contains("Button AssetBundle not found at: " + Path.Combine(bare, "truckbodycam_button_assets"), Log.ToString());
-        Do(scene, "look power", "press");
-        Assert.True(MonitorOn(scene));
+        // The same plug-in DLL is not loaded twice, as Harmony tells patches apart by their module.
+        string besideDll = Path.Combine(Plugins, "truckbodycam_button_assets");
+        File.Move(besideDll, "moved_button_assets");
+        try
+        {
+            GameScene scene = Start();
+            Assert.Contains("Button AssetBundle not found at: " + besideDll, Log.ToString());
+            Do(scene, "look power", "press");
+            Assert.True(MonitorOn(scene));
 
-        Engine.Reset();
-        AssetBundle.LoadFromFile(Path.Combine(Plugins, "truckbodycam_button_assets"));
-        scene = Start(plugins: bare);
-        Do(scene, "look power", "press");
-        Assert.False(MonitorOn(scene));
+            Engine.Reset();
+            AssetBundle.LoadFromFile("moved_button_assets");
+            scene = Start();
+            Do(scene, "look power", "press");
+            Assert.False(MonitorOn(scene));
+        }
+        finally
+        {
+            File.Move("moved_button_assets", besideDll);
+        }
     }
 
     [Fact]
