@@ -109,19 +109,8 @@ namespace BepInEx.Configuration
 {
     public sealed class ConfigEntry<T>
     {
-        internal ConfigEntry(string section, string key, T defaultValue, string description)
-        {
-            Section = section;
-            Key = key;
-            DefaultValue = defaultValue;
-            Description = description;
-            Value = defaultValue;
-        }
+        internal ConfigEntry(T defaultValue) => Value = defaultValue;
 
-        public string Section { get; }
-        public string Key { get; }
-        public T DefaultValue { get; }
-        public string Description { get; }
         public T Value { get; set; }
     }
 
@@ -154,7 +143,7 @@ namespace BepInEx.Configuration
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description)
         {
-            var entry = new ConfigEntry<T>(section, key, defaultValue, description);
+            var entry = new ConfigEntry<T>(defaultValue);
             if (fileValues.TryGetValue(section + "." + key, out string text))
             {
                 try

@@ -120,12 +120,9 @@ namespace UnityEngine
     {
         private float[] data;
 
-        public int samples => data.Length;
-        public int frequency { get; private set; }
-
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream)
         {
-            return new AudioClip { name = name, data = new float[lengthSamples * channels], frequency = frequency };
+            return new AudioClip { name = name, data = new float[lengthSamples * channels] };
         }
 
         public bool SetData(float[] source, int offsetSamples)

@@ -18,7 +18,7 @@ namespace UnityEngine.UI
 
 namespace TMPro
 {
-    public enum TextAlignmentOptions { Center = 514, MidlineLeft = 513 }
+    public enum TextAlignmentOptions { MidlineLeft = 513 }
 
     public sealed class TMP_FontAsset : UnityEngine.Object { }
 
