@@ -91,18 +91,18 @@ public sealed class GameScene : IOnEventCallback
         player.photonView = body.AddComponent<PhotonView>();
         player.photonView.ViewID = nextViewId++;
         player.playerAvatarVisuals = body.AddComponent<PlayerAvatarVisuals>();
-        player.playerAvatarVisuals.headUpTransform = Part(body, "Head", new Vector3(0f, 1.6f, 0f), false).transform;
-        player.playerAvatarVisuals.meshParent = Part(body, "Mesh", Vector3.zero, true);
+        player.playerAvatarVisuals.headUpTransform = AddPart(body, "Head", new Vector3(0f, 1.6f, 0f), false).transform;
+        player.playerAvatarVisuals.meshParent = AddPart(body, "Mesh", Vector3.zero, true);
         player.flashlightController = body.AddComponent<FlashlightController>();
-        player.flashlightController.mesh = Part(body, "Flashlight", new Vector3(0.3f, 1.2f, 0.2f), true).GetComponent<MeshRenderer>();
-        GameObject head = Part(body, "Death Head", new Vector3(0f, 0.3f, 0.5f), false);
+        player.flashlightController.mesh = AddPart(body, "Flashlight", new Vector3(0.3f, 1.2f, 0.2f), true).GetComponent<MeshRenderer>();
+        GameObject head = AddPart(body, "Death Head", new Vector3(0f, 0.3f, 0.5f), false);
         player.playerDeathHead = head.AddComponent<PlayerDeathHead>();
-        player.playerDeathHead.meshParent = Part(head, "Mesh", Vector3.zero, true);
+        player.playerDeathHead.meshParent = AddPart(head, "Mesh", Vector3.zero, true);
         head.SetActive(false);
         return player;
     }
 
-    private static GameObject Part(GameObject parent, string name, Vector3 at, bool mesh)
+    private static GameObject AddPart(GameObject parent, string name, Vector3 at, bool mesh)
     {
         var part = new GameObject(name);
         part.transform.SetParent(parent.transform, false);
