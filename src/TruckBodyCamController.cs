@@ -62,7 +62,7 @@ public sealed class TruckBodyCamController : MonoBehaviour, IOnEventCallback
     private float nextRenderTime;
     private HoveredButton hoveredButton;
     private GUIStyle infoTitleStyle;
-    private GUIStyle infoSubStyle;
+    private GUIStyle infoShadowStyle;
 
     /// <summary>
     /// The last controller to wake wins; OnDestroy clears it only if it still points here.
@@ -1012,8 +1012,8 @@ public sealed class TruckBodyCamController : MonoBehaviour, IOnEventCallback
                 fontStyle = FontStyle.Bold
             };
             infoTitleStyle.normal.textColor = Color.white;
-            infoSubStyle = new GUIStyle(infoTitleStyle);
-            infoSubStyle.normal.textColor = new Color(0f, 0f, 0f, 0.85f);
+            infoShadowStyle = new GUIStyle(infoTitleStyle);
+            infoShadowStyle.normal.textColor = new Color(0f, 0f, 0f, 0.85f);
         }
         string label = hoveredButton == HoveredButton.Power ? "监控开关" : "切换视角 (" + GetTargetDisplayName() + ")";
         float width = 320f;
@@ -1021,7 +1021,7 @@ public sealed class TruckBodyCamController : MonoBehaviour, IOnEventCallback
         Rect rect = new Rect((Screen.width - width) * 0.5f, Screen.height * 0.54f, width, height);
         // The dark copy is drawn 1 pixel down and right first as a drop shadow for the white
         // label.
-        GUI.Label(new Rect(rect.x + 1f, rect.y + 1f, width, height), label, infoSubStyle);
+        GUI.Label(new Rect(rect.x + 1f, rect.y + 1f, width, height), label, infoShadowStyle);
         GUI.Label(rect, label, infoTitleStyle);
     }
 
