@@ -253,7 +253,7 @@ public sealed class TruckBodyCamController : MonoBehaviour, IOnEventCallback
 
     private void SetupCameraAndTexture()
     {
-        // Clamped to 64–1280 by 64–720; the default 192×108 passes through unchanged.
+        // Clamped to 64–1280 by 64–720; the default 256×144 passes through unchanged.
         int width = Mathf.Clamp(Plugin.ResolutionWidth.Value, 64, 1280);
         int height = Mathf.Clamp(Plugin.ResolutionHeight.Value, 64, 720);
         renderTexture = new RenderTexture(width, height, 16, RenderTextureFormat.ARGB32)
@@ -588,9 +588,9 @@ public sealed class TruckBodyCamController : MonoBehaviour, IOnEventCallback
             return;
         }
         int frameRate = Plugin.FrameRate.Value;
-        // Zero or less renders every frame. Otherwise the rate is clamped to 1–240; the default 24
-        // renders about every 41.7 ms on unscaled time, so slowed or paused time does not stall
-        // the feed.
+        // Zero or less, the default, renders every frame. Otherwise the rate is clamped to 1–240; a
+        // rate of 24 renders about every 41.7 ms on unscaled time, so slowed or paused time does
+        // not stall the feed.
         if (frameRate <= 0)
         {
             RenderCurrentTarget();
